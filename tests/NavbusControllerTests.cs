@@ -1,5 +1,9 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 using Torrimex.Cip;
+using Torrimex.RemotingCommon;
 using Xunit;
 
 namespace Torrimex.Navbus.Tests
@@ -12,6 +16,20 @@ namespace Torrimex.Navbus.Tests
     {
         private readonly Form mForm = new Form();
         private readonly CipController mCip = new CipController();
+
+        private NavbusController StartedController()
+        {
+            NavbusController navbus = new NavbusController(mForm, mCip);
+            navbus.Start();
+            return navbus;
+        }
+
+        private void AssertStopped(NavbusController navbus)
+        {
+            Assert.False(navbus.IsRunning);
+            Assert.False(mCip.NavbusIsOn);
+            Assert.Empty(mCip.NavbusListeners);
+        }
 
         [Fact]
         public void StartAndStopAreIdempotentAndRepeatable()
@@ -28,11 +46,96 @@ namespace Torrimex.Navbus.Tests
 
                     navbus.Stop();
                     navbus.Stop();
-                    Assert.False(navbus.IsRunning);
-                    Assert.False(mCip.NavbusIsOn);
-                    Assert.Empty(mCip.NavbusListeners);
+                    AssertStopped(navbus);
                 }
             }
+        }
+
+        [Fact]
+        public void MessagesGoToTheBusAndComeBackWithTheNextTimeStampHighByteFirst()
+        {
+            using (StartedController())
+            {
+                while (mCip.NextTimeStamp != 0x1233)
+                {
+                }
+
+                byte[] data = { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 };
+                mCip.NavbusListeners[0].NavbusDataIn(data);
+                mCip.NavbusListeners[0].NavbusInfoData(data);
+
+                Assert.Equal(new[] { new byte[] { 0, 1, 2, 3, 4, 5, 0x12, 0x34, 8, 9 }, new byte[] { 0, 1, 2, 3, 4, 5, 0x12, 0x35, 8, 9 } },
+                    mCip.NavbusDataReceived);
+            }
+        }
+
+        [Fact]
+        public void AMessageShorterThanEightBytesIsDropped()
+        {
+            using (StartedController())
+            {
+                mCip.NavbusListeners[0].NavbusDataIn(new byte[] { 1, 2 });
+
+                Assert.Empty(mCip.NavbusDataReceived);
+            }
+        }
+
+        [Fact]
+        public void StartWithoutTheLibraryReturnsQuietlyAndALaterStartTriesAgain()
+        {
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Navbus.ModuleFileName);
+
+            // Mono binds the native methods once, when it first compiles Start, so the library is
+            // loaded before it goes away.
+            using (NavbusController navbus = StartedController())
+            {
+                navbus.Stop();
+                File.Move(path, path + ".away");
+                try
+                {
+                    navbus.Start();
+                    AssertStopped(navbus);
+                }
+                finally
+                {
+                    File.Move(path + ".away", path);
+                }
+
+                navbus.Start();
+                Assert.True(navbus.IsRunning);
+            }
+        }
+
+        [Fact]
+        public void StartThrowsAnExceptionThatCrossesRemotingWhenTheBusDoesNotStart()
+        {
+            using (StartedController())
+            using (NavbusController second = new NavbusController(mForm, new CipController()))
+            {
+                Exception e = Assert.Throws<SerializableException>(() => second.Start());
+                Assert.False(second.IsRunning);
+
+                BinaryFormatter formatter = new BinaryFormatter();
+                using (MemoryStream stream = new MemoryStream())
+                {
+                    formatter.Serialize(stream, e);
+                    stream.Position = 0;
+                    Assert.Equal("Cannot start NavbusController", ((Exception)formatter.Deserialize(stream)).Message);
+                }
+            }
+        }
+
+        [Fact]
+        public void DisposeStopsARunningRelayOnlyOnce()
+        {
+            NavbusController navbus = StartedController();
+            navbus.Dispose();
+            AssertStopped(navbus);
+
+            navbus.Start();
+            navbus.Dispose();
+            Assert.True(navbus.IsRunning);
+            navbus.Stop();
         }
     }
 }
