@@ -28,7 +28,7 @@ namespace Torrimex.Navbus.Example
                 for (int i = 0; i < data.Length; ++i)
                     data[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
 
-                foreach (INavbusMessageListener listener in cip.NavbusListeners.ToArray())
+                foreach (INavbusMessageListener listener in cip.NavbusListeners)
                 {
                     if (info)
                         listener.NavbusInfoData(data);
