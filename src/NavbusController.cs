@@ -52,6 +52,7 @@ namespace Torrimex.Navbus
 
                     TraceFilter.WriteLine(TraceLevel.Info, "Starting NavbusController");
 
+                    bool nativeStarted = false;
                     try
                     {
                         // A missing library is not an error: Start returns quietly and _IsRunning
@@ -64,6 +65,7 @@ namespace Torrimex.Navbus
 
                         if (Torrimex.Navbus.Navbus.Start() == false)
                             throw new Exception("Cannot start NavbusController");
+                        nativeStarted = true;
 
                         // The delegate is kept in a field so the garbage collector cannot reclaim
                         // it while native code still holds the function pointer.
@@ -78,6 +80,22 @@ namespace Torrimex.Navbus
                     catch (Exception)
                     {
                         TraceFilter.WriteLine(TraceLevel.Info, "Failed to start NavbusController");
+
+                        // Undo what the failed steps left behind, as Stop would; Stop itself
+                        // does nothing while _IsRunning is false.
+                        if (nativeStarted)
+                        {
+                            try
+                            {
+                                mCip.RemoveNavbusListener(this);
+                            }
+                            finally
+                            {
+                                Torrimex.Navbus.Navbus.RegisterDataCallback(null);
+                                mVnibCallback = null;
+                                Torrimex.Navbus.Navbus.Stop();
+                            }
+                        }
                         throw;
                     }
 
@@ -123,11 +141,10 @@ namespace Torrimex.Navbus
                         Torrimex.Navbus.Navbus.RegisterDataCallback(null);
                         mVnibCallback = null;
                         Torrimex.Navbus.Navbus.Stop();
+                        _IsRunning = false;
                     }
 
                     TraceFilter.WriteLine(TraceLevel.Info, "Stopped NavbusController");
-
-                    _IsRunning = false;
                 }
             }
             catch (Exception e)

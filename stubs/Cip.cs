@@ -56,7 +56,7 @@ namespace Torrimex.Cip
             NavbusListeners.Remove(listener);
         }
 
-        public void NavbusOnOff(bool on)
+        public virtual void NavbusOnOff(bool on)
         {
             NavbusIsOn = on;
         }

@@ -51,6 +51,40 @@ namespace Torrimex.Navbus.Tests
             }
         }
 
+        private class FailingCipController : CipController
+        {
+            public bool Fails;
+
+            public override void NavbusOnOff(bool on)
+            {
+                if (Fails)
+                    throw new InvalidOperationException("The CIP board does not answer");
+                base.NavbusOnOff(on);
+            }
+        }
+
+        [Fact]
+        public void AControllerThatFailsInStartOrStopLeavesTheRelayStoppedAndRestartable()
+        {
+            FailingCipController cip = new FailingCipController { Fails = true };
+            using (NavbusController navbus = new NavbusController(mForm, cip))
+            {
+                Assert.Throws<SerializableException>(() => navbus.Start());
+                Assert.False(navbus.IsRunning);
+                Assert.Empty(cip.NavbusListeners);
+
+                cip.Fails = false;
+                navbus.Start();
+                cip.Fails = true;
+                Assert.Throws<SerializableException>(() => navbus.Stop());
+                Assert.False(navbus.IsRunning);
+
+                cip.Fails = false;
+                navbus.Start();
+                Assert.True(navbus.IsRunning);
+            }
+        }
+
         [Fact]
         public void MessagesGoToTheBusAndComeBackWithTheNextTimeStampHighByteFirst()
         {
